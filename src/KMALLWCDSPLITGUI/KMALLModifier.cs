@@ -87,10 +87,13 @@ namespace KMALLWCDSPLITGUI
                 String dgmType = _head.GetDgmType();
                 if (instructions.TimeToMove!=0) {
                     // TimeToMove is split into whole thousands and a remainder, and the remainder
-                    // times 1000 is added to the nanoseconds. For example, 2500 adds 2 seconds and
-                    // 500000, and -2500 subtracts both because C# % keeps the sign.
+                    // times 1000000 is added to the nanoseconds. For example, 2500 adds 2 seconds and
+                    // 500000000, and -2500 subtracts both because C# % keeps the sign. Nanoseconds
+                    // outside 0..999999999 carry a second into the seconds.
                     long newSec = _head.time_sec + instructions.TimeToMove / 1000;
-                    long newNanoSec = _head.time_nanosec + (instructions.TimeToMove % 1000) * 1000;
+                    long newNanoSec = _head.time_nanosec + (instructions.TimeToMove % 1000) * 1000000;
+                    if (newNanoSec < 0) { newNanoSec += 1000000000; newSec--; }
+                    else if (newNanoSec > 999999999) { newNanoSec -= 1000000000; newSec++; }
                     if (instructions.TimeToMove != 0)
                     {
                         int pos = 12;
@@ -105,8 +108,8 @@ namespace KMALLWCDSPLITGUI
                         KMALLWCDSPLIT.DatagramFormat.EMdgmHeader_def head = ParseHelper.ParseObject<KMALLWCDSPLIT.DatagramFormat.EMdgmHeader_def>(kmallData);
                         Console.WriteLine(head);
                     }
-                    output.Write(kmallData, 0, kmallData.Length);
                 }
+                output.Write(kmallData, 0, kmallData.Length);
 
 
                 counter = input.Read(packet, 0, 4);
