@@ -32,11 +32,8 @@ namespace KMALLWCDSPLIT
         public int FrequencyTo { get; set; }
         public bool MultiFrequencySplit { get; set; } = false;
         public bool DepthmodeSplit { get; set; } = false;
-        /// <summary>
-        /// The setters are internal, so these two can't be set from outside the assembly.
-        /// </summary>
-        public bool Timechange { get; internal set; } = false;
-        public int TimeToMove { get; internal set; } = 0;
+        public bool Timechange { get; set; } = false;
+        public int TimeToMove { get; set; } = 0;
 
 
 
