@@ -42,7 +42,7 @@ namespace KMALLWCDSPLIT.Tests
 
         public static MemoryStream Stream(params byte[][] datagrams)
         {
-            return new MemoryStream(datagrams.SelectMany(d => d).ToArray());
+            return new MemoryStream(Join(datagrams));
         }
 
         public static byte[] Join(params byte[][] datagrams)
