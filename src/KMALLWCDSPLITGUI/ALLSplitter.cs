@@ -62,18 +62,22 @@ namespace KMALLWCDSPLITGUI
             int readPos = 4;
             while (readPos > 0)
             {
-                numberofDatagrams = numberofDatagrams + 1;
                 // A fresh zeroed buffer on each pass means that at end of input, where Read fills
                 // nothing, the length reads as 0 and the break below ends the loop.
                 byte[] sizebuffer = new byte[4];
-                input.Read(sizebuffer, 0, 4);
+                ParseHelper.ReadFully(input, sizebuffer, 0, 4);
                 Int32 datagramLength = BitConverter.ToInt32(sizebuffer, 0);
                 if (datagramLength == 0) break;
+                numberofDatagrams = numberofDatagrams + 1;
                 // The minimum is the 16-byte EMxHeader_def size, and alreadyRead is 0 because the
                 // length excludes its own 4-byte prefix.
                 CheckDatagramLength(input, datagramLength, Marshal.SizeOf(typeof(EMxHeader_def)), 0);
                 byte[] kmallData = new byte[datagramLength];
-                readPos = input.Read(kmallData, 0, datagramLength);
+                readPos = ParseHelper.ReadFully(input, kmallData, 0, datagramLength);
+                if (readPos < datagramLength)
+                {
+                    throw new InvalidDataException("Invalid datagram length " + datagramLength);
+                }
                 EMxHeader_def _head = ParseHelper.ParseObject<EMxHeader_def>(kmallData);
 
                 String dgmType = _head.GetDgmType();

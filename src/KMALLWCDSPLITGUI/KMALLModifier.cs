@@ -50,16 +50,19 @@ namespace KMALLWCDSPLITGUI
 
         
             byte[] packet = new byte[4];
-            int counter = input.Read(packet, 0, 4);
+            int counter = ParseHelper.ReadFully(input, packet, 0, 4);
             while (counter > 0)
             {
-                // Steps back over the length so the full datagram, prefix included, is read in one
-                // call.
+                // Steps back over the length so the full datagram, prefix included, is read into
+                // one buffer.
                 input.Position -= 4;
                 int  datagramLength = BitConverter.ToInt32(packet, 0);
                 CheckDatagramLength(input, datagramLength, headerSize, 0);
                 byte[] kmallData = new byte[datagramLength];
-                input.Read(kmallData, 0, datagramLength);
+                if (ParseHelper.ReadFully(input, kmallData, 0, datagramLength) < datagramLength)
+                {
+                    throw new InvalidDataException("Invalid datagram length " + datagramLength);
+                }
 
                 KMALLWCDSPLIT.DatagramFormat.EMdgmHeader_def _head = ParseHelper.ParseObject<KMALLWCDSPLIT.DatagramFormat.EMdgmHeader_def>(kmallData);
 
@@ -112,7 +115,7 @@ namespace KMALLWCDSPLITGUI
                 output.Write(kmallData, 0, kmallData.Length);
 
 
-                counter = input.Read(packet, 0, 4);
+                counter = ParseHelper.ReadFully(input, packet, 0, 4);
             }
             output.Flush();
             // Closing here ends the caller's use of output; input is left open.

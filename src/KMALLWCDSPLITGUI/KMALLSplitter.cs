@@ -73,7 +73,7 @@ namespace KMALLWCDSPLITGUI
             timer.Start();
 
             byte[] packet = new byte[4];
-            int counter = input.Read(packet, 0, 4);
+            int counter = ParseHelper.ReadFully(input, packet, 0, 4);
             while (counter > 0)
             {
                 Int32 datagramLength = BitConverter.ToInt32(packet, 0);
@@ -82,7 +82,10 @@ namespace KMALLWCDSPLITGUI
                 // The prefix is copied in first and the remaining length-4 bytes are read after
                 // it, so the buffer holds the datagram exactly as it was in the input.
                 Array.Copy(packet, 0, kmallData, 0, 4);
-                input.Read(kmallData, 4, datagramLength - 4);
+                if (ParseHelper.ReadFully(input, kmallData, 4, datagramLength - 4) < datagramLength - 4)
+                {
+                    throw new InvalidDataException("Invalid datagram length " + datagramLength);
+                }
 
                 EMdgmHeader_def _head = ParseHelper.ParseObject<EMdgmHeader_def>(kmallData);
 
@@ -140,7 +143,7 @@ namespace KMALLWCDSPLITGUI
                 // splitStream is flushed on every pass but left open; the caller closes it.
                 splitStream.Flush();
 
-                counter = input.Read(packet, 0, 4);
+                counter = ParseHelper.ReadFully(input, packet, 0, 4);
             }
 
             // Both queries are evaluated lazily, when the deletion loop enumerates them, by which
@@ -191,14 +194,17 @@ namespace KMALLWCDSPLITGUI
             timer.Start();
 
             byte[] packet = new byte[4];
-            int counter = input.Read(packet, 0, 4);
+            int counter = ParseHelper.ReadFully(input, packet, 0, 4);
             while (counter > 0)
             {
                 Int32 datagramLength = BitConverter.ToInt32(packet, 0);
                 CheckDatagramLength(input, datagramLength, headerSize, 4);
                 byte[] kmallData = new byte[datagramLength];
                 Array.Copy(packet, 0, kmallData, 0, 4);
-                input.Read(kmallData, 4, datagramLength - 4);
+                if (ParseHelper.ReadFully(input, kmallData, 4, datagramLength - 4) < datagramLength - 4)
+                {
+                    throw new InvalidDataException("Invalid datagram length " + datagramLength);
+                }
 
                 EMdgmHeader_def _head = ParseHelper.ParseObject<EMdgmHeader_def>(kmallData);
                 int headerPos = headerSize;
@@ -259,7 +265,7 @@ namespace KMALLWCDSPLITGUI
 
                 splitStream.Flush();
 
-                counter = input.Read(packet, 0, 4);
+                counter = ParseHelper.ReadFully(input, packet, 0, 4);
             }
 
             // Evaluated lazily by the deletion loop below, after all counts are final.
@@ -298,14 +304,17 @@ namespace KMALLWCDSPLITGUI
             timer.Start();
 
             byte[] packet = new byte[4];
-            int counter = input.Read(packet, 0, 4);
+            int counter = ParseHelper.ReadFully(input, packet, 0, 4);
             while (counter > 0)
             {
                 Int32 datagramLength = BitConverter.ToInt32(packet, 0);
                 CheckDatagramLength(input, datagramLength, headerSize, 4);
                 byte[] kmallData = new byte[datagramLength];
                 Array.Copy(packet, 0, kmallData, 0, 4);
-                input.Read(kmallData, 4, datagramLength - 4);
+                if (ParseHelper.ReadFully(input, kmallData, 4, datagramLength - 4) < datagramLength - 4)
+                {
+                    throw new InvalidDataException("Invalid datagram length " + datagramLength);
+                }
 
                 EMdgmHeader_def _head = ParseHelper.ParseObject<EMdgmHeader_def>(kmallData);
 
@@ -344,7 +353,7 @@ namespace KMALLWCDSPLITGUI
                 masterStream.Flush();
                 splitStream.Flush();
 
-                counter = input.Read(packet, 0, 4);
+                counter = ParseHelper.ReadFully(input, packet, 0, 4);
             }
         }
         /// <summary>

@@ -85,7 +85,10 @@ namespace KMALLWCDSPLITGUI
                 Feedback.Content = "Starting processing of " + files.Length + " files";
                 HandleFileDrop(files, instructions);
                 e.Handled = true;
-                Feedback.Content = "Finished processing  - created split folders";
+                if (!Equals(Feedback.Content, "Split failed, check log"))
+                {
+                    Feedback.Content = "Finished processing  - created split folders";
+                }
             }
             e.Handled = true;
             log.Info("Filedrop handled");
@@ -117,67 +120,85 @@ namespace KMALLWCDSPLITGUI
                             // S/Shallow/a_ShallowDepthMode.kmall. All eight files are created up
                             // front, whether or not that mode occurs in the recording.
                             Dictionary<int, Stream> depthStreams = new Dictionary<int, Stream>();
-                            depthStreams.Add(100, new FileStream(getFileName(f, "Very Shallow", "DepthMode"), FileMode.OpenOrCreate, FileAccess.ReadWrite));
-                            depthStreams.Add(101, new FileStream(getFileName(f, "Shallow", "DepthMode"), FileMode.OpenOrCreate, FileAccess.ReadWrite));
-                            depthStreams.Add(102, new FileStream(getFileName(f, "Medium", "DepthMode"), FileMode.OpenOrCreate, FileAccess.ReadWrite));
-                            depthStreams.Add(103, new FileStream(getFileName(f, "Deep", "DepthMode"), FileMode.OpenOrCreate, FileAccess.ReadWrite));
-                            depthStreams.Add(104, new FileStream(getFileName(f, "Deeper", "DepthMode"), FileMode.OpenOrCreate, FileAccess.ReadWrite));
-                            depthStreams.Add(105, new FileStream(getFileName(f, "Very deep", "DepthMode"), FileMode.OpenOrCreate, FileAccess.ReadWrite));
-                            depthStreams.Add(106, new FileStream(getFileName(f, "Extra deep", "DepthMode"), FileMode.OpenOrCreate, FileAccess.ReadWrite));
-                            depthStreams.Add(107, new FileStream(getFileName(f, "Extreme deep", "DepthMode"), FileMode.OpenOrCreate, FileAccess.ReadWrite));
-
-                            using (FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read))
+                            try
                             {
-                                // The split stream gets the path S/split/a_split.kmall. No master
-                                // file is written in this mode.
-                                using (FileStream outStream = new FileStream(getFileName(f, true), FileMode.OpenOrCreate, FileAccess.ReadWrite))
-                                {
-                                    try
-                                    {
-                                        // Splitter failures are logged and shown in Feedback here,
-                                        // inside the using blocks, so the input and split output
-                                        // still get closed.
-                                        splitter.DepthmodeSplit(stream, depthStreams, outStream, instructions);
-                                    }
-                                    catch (Exception ex)
-                                    {
-                                        log.Error(ex.Message, ex);
-                                        Feedback.Content = "Split failed, check log";
-                                    }
+                                depthStreams.Add(100, new FileStream(getFileName(f, "Very Shallow", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                                depthStreams.Add(101, new FileStream(getFileName(f, "Shallow", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                                depthStreams.Add(102, new FileStream(getFileName(f, "Medium", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                                depthStreams.Add(103, new FileStream(getFileName(f, "Deep", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                                depthStreams.Add(104, new FileStream(getFileName(f, "Deeper", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                                depthStreams.Add(105, new FileStream(getFileName(f, "Very deep", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                                depthStreams.Add(106, new FileStream(getFileName(f, "Extra deep", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                                depthStreams.Add(107, new FileStream(getFileName(f, "Extreme deep", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
 
+                                using (FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read))
+                                {
+                                    // The split stream gets the path S/split/a_split.kmall. No master
+                                    // file is written in this mode.
+                                    using (FileStream outStream = new FileStream(getFileName(f, true), FileMode.Create, FileAccess.ReadWrite))
+                                    {
+                                        try
+                                        {
+                                            // Splitter failures are logged and shown in Feedback here,
+                                            // inside the using blocks, so the input and split output
+                                            // still get closed.
+                                            splitter.DepthmodeSplit(stream, depthStreams, outStream, instructions);
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            log.Error(ex.Message, ex);
+                                            Feedback.Content = "Split failed, check log";
+                                        }
+
+                                    }
                                 }
+                            }
+                            finally
+                            {
+                                // DepthmodeSplit closes the keyed streams when it ends; this also
+                                // closes them when it or an open fails first.
+                                foreach (Stream s in depthStreams.Values) s.Dispose();
                             }
                         }
                         else if (instructions.MultiFrequencySplit)
                         {
                             Dictionary<int, Stream> multiFrequencyStreams = new Dictionary<int, Stream>();
-                            // Keys run 200, 210 and on up to 400, which makes 21 entries; 600 and
-                            // 700 follow, for 23 outputs in all. Key 250 writes
-                            // S/250/a_250khz.kmall.
-                            for (int f_idx = 200; f_idx <= 400; f_idx += 10)
+                            try
                             {
-                                multiFrequencyStreams.Add(f_idx, new FileStream(getFileName(f, f_idx.ToString(), "khz"), FileMode.OpenOrCreate, FileAccess.ReadWrite))
-;                            }
-                            multiFrequencyStreams.Add(600, new FileStream(getFileName(f, "600", "khz"), FileMode.OpenOrCreate, FileAccess.ReadWrite))
-;                            multiFrequencyStreams.Add(700, new FileStream(getFileName(f, "700", "khz"), FileMode.OpenOrCreate, FileAccess.ReadWrite))
-;
-                            using (FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read))
-                            {
-                                using (FileStream outStream = new FileStream(getFileName(f, true), FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                                // Keys run 200, 210 and on up to 400, which makes 21 entries; 600 and
+                                // 700 follow, for 23 outputs in all. Key 250 writes
+                                // S/250/a_250khz.kmall.
+                                for (int f_idx = 200; f_idx <= 400; f_idx += 10)
                                 {
-                                    try
+                                    multiFrequencyStreams.Add(f_idx, new FileStream(getFileName(f, f_idx.ToString(), "khz"), FileMode.Create, FileAccess.ReadWrite))
+;                                }
+                                multiFrequencyStreams.Add(600, new FileStream(getFileName(f, "600", "khz"), FileMode.Create, FileAccess.ReadWrite))
+;                                multiFrequencyStreams.Add(700, new FileStream(getFileName(f, "700", "khz"), FileMode.Create, FileAccess.ReadWrite))
+;
+                                using (FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read))
+                                {
+                                    using (FileStream outStream = new FileStream(getFileName(f, true), FileMode.Create, FileAccess.ReadWrite))
                                     {
-                                        // Same contract as the depth mode branch: the outputs
-                                        // keyed by value, plus one split stream.
-                                        splitter.MultiFrequencySplit(stream, multiFrequencyStreams, outStream, instructions);
-                                    }
-                                    catch (Exception ex)
-                                    {
-                                        log.Error(ex.Message, ex);
-                                        Feedback.Content = "Split failed, check log";
+                                        try
+                                        {
+                                            // Same contract as the depth mode branch: the outputs
+                                            // keyed by value, plus one split stream.
+                                            splitter.MultiFrequencySplit(stream, multiFrequencyStreams, outStream, instructions);
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            log.Error(ex.Message, ex);
+                                            Feedback.Content = "Split failed, check log";
 
+                                        }
                                     }
                                 }
+                            }
+                            finally
+                            {
+                                // MultiFrequencySplit closes the keyed streams when it ends; this
+                                // also closes them when it or an open fails first.
+                                foreach (Stream s in multiFrequencyStreams.Values) s.Dispose();
                             }
                         }
                         else if (instructions.Timechange)
@@ -186,7 +207,7 @@ namespace KMALLWCDSPLITGUI
                             // ModifyTime has no inner try, so its errors reach the outer catch.
                             using (FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read))
                             {
-                                using (FileStream outStream = new FileStream(getFileName(f, false), FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                                using (FileStream outStream = new FileStream(getFileName(f, false), FileMode.Create, FileAccess.ReadWrite))
                                 {
                                     modifier.ModifyTime(stream, outStream, instructions);
 
@@ -200,9 +221,9 @@ namespace KMALLWCDSPLITGUI
                             // together with the instructions.
                             using (FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read))
                             {
-                                using (FileStream outStream = new FileStream(getFileName(f, false), FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                                using (FileStream outStream = new FileStream(getFileName(f, false), FileMode.Create, FileAccess.ReadWrite))
                                 {
-                                    using (FileStream splitStream = new FileStream(getFileName(f, true), FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                                    using (FileStream splitStream = new FileStream(getFileName(f, true), FileMode.Create, FileAccess.ReadWrite))
                                     {
                                         try
                                         {
@@ -230,25 +251,36 @@ namespace KMALLWCDSPLITGUI
                 {
                     // .all files ignore every checkbox, ping bound and mode. Their output goes to
                     // S/master/a_master.all and S/split/a_split.all.
-                    using (FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read))
+                    // A file that can't be opened is logged and shown like a failed split,
+                    // and the loop goes on to the next file.
+                    try
                     {
-                        using (FileStream outStream = new FileStream(getAllFileName(f, false), FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                        using (FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read))
                         {
-                            using (FileStream splitStream = new FileStream(getAllFileName(f, true), FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                            using (FileStream outStream = new FileStream(getAllFileName(f, false), FileMode.Create, FileAccess.ReadWrite))
                             {
+                                using (FileStream splitStream = new FileStream(getAllFileName(f, true), FileMode.Create, FileAccess.ReadWrite))
+                                {
                                 
-                                try
-                                {
+                                    try
+                                    {
                                    
-                                    legacysplitter.SplitStream(stream, outStream, splitStream); 
-                                }
-                                catch (Exception ex)
-                                {
-                                    log.Error(ex.Message, ex);
-                                    Feedback.Content = "Split failed, check log";
+                                        legacysplitter.SplitStream(stream, outStream, splitStream); 
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        log.Error(ex.Message, ex);
+                                        Feedback.Content = "Split failed, check log";
+                                    }
                                 }
                             }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        Feedback.Content = "Split failed, check log";
+                        log.Error(ex.Message, ex);
+                        Console.Error.WriteLine(ex.Message, ex);
                     }
                 }
             }
@@ -314,8 +346,8 @@ namespace KMALLWCDSPLITGUI
         }
         /// <summary>
         /// Reads every control once per drop, and the flags map one to one onto SplitInstructions.
-        /// MillisecondToMove is parsed even when Time sync is not selected. Convert.ToInt32 throws
-        /// FormatException when that box is empty or holds text such as '-' alone.
+        /// MillisecondToMove is parsed even when Time sync is not selected; left empty it gives 0.
+        /// Convert.ToInt32 throws FormatException when a box holds text such as '-' alone.
         /// </summary>
         private SplitInstructions CreateSplitInstructions()
         {
@@ -336,7 +368,7 @@ namespace KMALLWCDSPLITGUI
                 MultiFrequencySplit = this.MultiFrequency.IsChecked.Value,
                 DepthmodeSplit = this.DepthMode.IsChecked.Value,
                 Timechange = this.TimeSync.IsChecked.Value,
-                TimeToMove = Convert.ToInt32(MillisecondToMove.Text)
+                TimeToMove = string.IsNullOrEmpty(MillisecondToMove.Text) ? 0 : Convert.ToInt32(MillisecondToMove.Text)
             };
             // A blank box leaves the bound at 0, which SplitOnPingCount reads as no limit; '150'
             // sets the bound to 150.

@@ -40,14 +40,32 @@ namespace KMALLWCDSPLIT.Tests
             return data;
         }
 
-        public static MemoryStream Stream(params byte[][] datagrams)
+        public static Trickle Stream(params byte[][] datagrams)
         {
-            return new MemoryStream(Join(datagrams));
+            return new Trickle(Join(datagrams));
         }
 
         public static byte[] Join(params byte[][] datagrams)
         {
             return datagrams.SelectMany(d => d).ToArray();
+        }
+    }
+
+    /// <summary>
+    /// Hands out at most 3 bytes a read, as a pipe may, so a reader must read on until it has a
+    /// whole datagram. Seekable unless told otherwise.
+    /// </summary>
+    internal class Trickle : MemoryStream
+    {
+        public bool Seekable = true;
+
+        public Trickle(byte[] data) : base(data) { }
+
+        public override bool CanSeek => Seekable;
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            return base.Read(buffer, offset, Math.Min(count, 3));
         }
     }
 }

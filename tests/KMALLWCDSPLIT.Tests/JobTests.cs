@@ -79,7 +79,7 @@ namespace KMALLWCDSPLIT.Tests
             Func<int, byte[]> shift = ms =>
             {
                 var output = new MemoryStream();
-                new KMALLModifier().ModifyTime(new MemoryStream(input), output, new SplitInstructions { Timechange = true, TimeToMove = ms });
+                new KMALLModifier().ModifyTime(Datagrams.Stream(input), output, new SplitInstructions { Timechange = true, TimeToMove = ms });
                 return output.ToArray();
             };
 

@@ -54,6 +54,9 @@ namespace KMALLWCDSPLIT.Tests
             Assert.Throws<InvalidDataException>(() => new KMALLSplitter().SplitStream(new MemoryStream(shortDatagram), new MemoryStream(), new MemoryStream(), new SplitInstructions()));
             Assert.Throws<InvalidDataException>(() => new KMALLModifier().ModifyTime(new MemoryStream(truncated), new MemoryStream(), new SplitInstructions()));
             Assert.Throws<InvalidDataException>(() => new ALLSplitter().SplitStream(new MemoryStream(truncatedAll), new MemoryStream(), new MemoryStream()));
+            // A stream that can't tell its length is found short only while reading.
+            Assert.Throws<InvalidDataException>(() => new KMALLSplitter().SplitStream(new Trickle(truncated) { Seekable = false }, new MemoryStream(), new MemoryStream(), new SplitInstructions()));
+            Assert.Throws<InvalidDataException>(() => new ALLSplitter().SplitStream(new Trickle(truncatedAll) { Seekable = false }, new MemoryStream(), new MemoryStream()));
         }
     }
 }

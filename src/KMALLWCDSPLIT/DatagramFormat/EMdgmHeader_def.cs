@@ -47,7 +47,7 @@ namespace KMALLWCDSPLIT.DatagramFormat
         public override string ToString()
         {
             // The uint seconds widen to long without loss. The nanoseconds are appended after a
-            // dot as a plain integer, so 500 prints ".500".
+            // dot as nine digits, so 500 prints ".000000500".
             DateTime dttime = FromUnixTime(time_sec);
 
             return "Datagram: \t\t\t" + GetDgmType() + Environment.NewLine +
@@ -56,7 +56,7 @@ namespace KMALLWCDSPLIT.DatagramFormat
                 "System ID: \t\t\t" + systemID + Environment.NewLine +
                 "Echo Sounder: \t\t\t" + echoSounderID + Environment.NewLine +
                 "Date: \t\t\t\t" + dttime.ToShortDateString() + Environment.NewLine +
-                "Time: \t\t\t\t" + dttime.ToLongTimeString() + "." + time_nanosec + Environment.NewLine;
+                "Time: \t\t\t\t" + dttime.ToLongTimeString() + "." + time_nanosec.ToString("D9") + Environment.NewLine;
         }
     }
 }

@@ -13,10 +13,11 @@ using System.Runtime.InteropServices;
 namespace KMALLWCDSPLIT.DatagramFormat
 {
     /// <summary>
-    /// No StructLayout attribute appears, so the C# default sequential layout for structs applies;
-    /// the MarshalAs types set each field's marshaled width: U1 is 1 byte, U2 is 2, U4 and R4 are
-    /// 4, and R8 is 8.
+    /// Sequential layout with Pack 1 puts each field right after the one before, as stored, so the
+    /// block is 152 bytes and latitude_deg starts at byte 124; the MarshalAs types set each field's
+    /// marshaled width: U1 is 1 byte, U2 is 2, U4 and R4 are 4, and R8 is 8.
     /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct EMdgmMRZ_pingInfo_def
     {
         /// <summary>
@@ -68,9 +69,8 @@ namespace KMALLWCDSPLIT.DatagramFormat
         [MarshalAs(UnmanagedType.R4)] public float portMeanCov_deg;
         [MarshalAs(UnmanagedType.R4)] public float starbMeanCov_deg;
         /// <summary>
-        /// ToString prints this as a negative distance, computed as 65535 minus the stored value.
-        /// The arithmetic runs in int, so nothing wraps: a stored 65435 prints "-100 m" and 0
-        /// prints "-65535 m". starbMeanCov_m is printed unchanged.
+        /// The stored value is signed; ToString prints it as a short, so a stored 65436 prints
+        /// "-100 m" and 100 prints "100 m". starbMeanCov_m is printed unchanged.
         /// </summary>
         [MarshalAs(UnmanagedType.U2)]
         public ushort portMeanCov_m;
@@ -155,7 +155,7 @@ namespace KMALLWCDSPLIT.DatagramFormat
              " Starboard sector edge:\t\t\t" + starbSectorEdge_deg + " deg" + Environment.NewLine +
              " Port mean coverage: \t\t\t" + portMeanCov_deg + " deg" + Environment.NewLine +
              " Starboard mean coverage: \t\t" + starbMeanCov_deg + " deg" + Environment.NewLine +
-             " Port mean coverage: \t\t\t-" + (UInt16.MaxValue - portMeanCov_m) + " m" + Environment.NewLine +
+             " Port mean coverage: \t\t\t" + (short)portMeanCov_m + " m" + Environment.NewLine +
              " Starboard mean coverage: \t\t" + starbMeanCov_m + " m" + Environment.NewLine +
              " Mode and stabilization: \t\t" + modeAndStabilisation + Environment.NewLine +
              " Runtime filter 1: \t\t\t" + runtimeFilter1 + Environment.NewLine +

@@ -5,6 +5,7 @@
  * struct at a time.
  */
 using System;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Diagnostics.CodeAnalysis;
@@ -71,6 +72,19 @@ namespace KMALLWCDSPLIT.Parser
             T temp = ParseObject<T>(structByteData);
             startPosition += structSize;
             return temp;
+        }
+        /// <summary>
+        /// Reads until count bytes stand in buffer from offset or the input ends, as one Read may
+        /// hand out fewer bytes than asked for.
+        /// </summary>
+        /// <returns>The number of bytes read, less than count only at the end of the input</returns>
+        public static int ReadFully(Stream input, byte[] buffer, int offset, int count)
+        {
+            int total = 0;
+            int read;
+            while (total < count && (read = input.Read(buffer, offset + total, count - total)) > 0)
+                total += read;
+            return total;
         }
     }
 }
