@@ -73,11 +73,7 @@ namespace KMALLWCDSPLITGUI
                 // length excludes its own 4-byte prefix.
                 CheckDatagramLength(input, datagramLength, Marshal.SizeOf(typeof(EMxHeader_def)), 0);
                 byte[] kmallData = new byte[datagramLength];
-                readPos = ParseHelper.ReadFully(input, kmallData, 0, datagramLength);
-                if (readPos < datagramLength)
-                {
-                    throw new InvalidDataException("Invalid datagram length " + datagramLength);
-                }
+                readPos = ParseHelper.ReadExactly(input, kmallData, 0, datagramLength);
                 EMxHeader_def _head = ParseHelper.ParseObject<EMxHeader_def>(kmallData);
 
                 String dgmType = _head.GetDgmType();

@@ -59,10 +59,7 @@ namespace KMALLWCDSPLITGUI
                 int  datagramLength = BitConverter.ToInt32(packet, 0);
                 CheckDatagramLength(input, datagramLength, headerSize, 0);
                 byte[] kmallData = new byte[datagramLength];
-                if (ParseHelper.ReadFully(input, kmallData, 0, datagramLength) < datagramLength)
-                {
-                    throw new InvalidDataException("Invalid datagram length " + datagramLength);
-                }
+                ParseHelper.ReadExactly(input, kmallData, 0, datagramLength);
 
                 KMALLWCDSPLIT.DatagramFormat.EMdgmHeader_def _head = ParseHelper.ParseObject<KMALLWCDSPLIT.DatagramFormat.EMdgmHeader_def>(kmallData);
 

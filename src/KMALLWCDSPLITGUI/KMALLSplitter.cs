@@ -82,10 +82,7 @@ namespace KMALLWCDSPLITGUI
                 // The prefix is copied in first and the remaining length-4 bytes are read after
                 // it, so the buffer holds the datagram exactly as it was in the input.
                 Array.Copy(packet, 0, kmallData, 0, 4);
-                if (ParseHelper.ReadFully(input, kmallData, 4, datagramLength - 4) < datagramLength - 4)
-                {
-                    throw new InvalidDataException("Invalid datagram length " + datagramLength);
-                }
+                ParseHelper.ReadExactly(input, kmallData, 4, datagramLength - 4);
 
                 EMdgmHeader_def _head = ParseHelper.ParseObject<EMdgmHeader_def>(kmallData);
 
@@ -201,10 +198,7 @@ namespace KMALLWCDSPLITGUI
                 CheckDatagramLength(input, datagramLength, headerSize, 4);
                 byte[] kmallData = new byte[datagramLength];
                 Array.Copy(packet, 0, kmallData, 0, 4);
-                if (ParseHelper.ReadFully(input, kmallData, 4, datagramLength - 4) < datagramLength - 4)
-                {
-                    throw new InvalidDataException("Invalid datagram length " + datagramLength);
-                }
+                ParseHelper.ReadExactly(input, kmallData, 4, datagramLength - 4);
 
                 EMdgmHeader_def _head = ParseHelper.ParseObject<EMdgmHeader_def>(kmallData);
                 int headerPos = headerSize;
@@ -311,10 +305,7 @@ namespace KMALLWCDSPLITGUI
                 CheckDatagramLength(input, datagramLength, headerSize, 4);
                 byte[] kmallData = new byte[datagramLength];
                 Array.Copy(packet, 0, kmallData, 0, 4);
-                if (ParseHelper.ReadFully(input, kmallData, 4, datagramLength - 4) < datagramLength - 4)
-                {
-                    throw new InvalidDataException("Invalid datagram length " + datagramLength);
-                }
+                ParseHelper.ReadExactly(input, kmallData, 4, datagramLength - 4);
 
                 EMdgmHeader_def _head = ParseHelper.ParseObject<EMdgmHeader_def>(kmallData);
 

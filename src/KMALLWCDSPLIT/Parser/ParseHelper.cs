@@ -86,5 +86,18 @@ namespace KMALLWCDSPLIT.Parser
                 total += read;
             return total;
         }
+        /// <summary>
+        /// ReadFully for the rest of a datagram, whose length sized buffer: input that ends first
+        /// throws InvalidDataException, as the length names more bytes than stand in the input.
+        /// </summary>
+        /// <returns>count</returns>
+        public static int ReadExactly(Stream input, byte[] buffer, int offset, int count)
+        {
+            if (ReadFully(input, buffer, offset, count) < count)
+            {
+                throw new InvalidDataException("Invalid datagram length " + buffer.Length);
+            }
+            return count;
+        }
     }
 }
