@@ -31,7 +31,7 @@ namespace KMALLWCDSPLITGUI
         /// <summary>
         /// Number of bytes that GetChildPartitions leaves off the end of each part's body.
         /// </summary>
-        int lengthening = 4;
+        int trailingBytes = 4;
 
         public ALLSplitter()
         {
@@ -157,7 +157,7 @@ namespace KMALLWCDSPLITGUI
                     EMdgmMpartition_def part = ParseHelper.ParseFromSource<EMdgmMpartition_def>(packet, ref bodyPosition);
                     if (part.numOfDgms > 1 && part.dgmNum != 1)
                     {
-                        byte[] content = new byte[dgmSize - bodyPosition - lengthening];
+                        byte[] content = new byte[dgmSize - bodyPosition - trailingBytes];
                         Array.Copy(packet, bodyPosition, content, 0, content.Length);
                         data[part.dgmNum - 2] = content;
                         childCount++;

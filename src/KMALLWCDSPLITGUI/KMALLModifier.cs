@@ -22,7 +22,7 @@ namespace KMALLWCDSPLITGUI
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         int headerSize;
-        int lengthening = 4;
+        int trailingBytes = 4;
         public KMALLModifier()
         {
             headerSize = Marshal.SizeOf(typeof(KMALLWCDSPLIT.DatagramFormat.EMdgmHeader_def));

@@ -33,7 +33,7 @@ namespace KMALLWCDSPLITGUI
         /// <summary>
         /// Number of bytes GetChildPartitions drops from the end of each part's body.
         /// </summary>
-        int lengthening = 4;
+        int trailingBytes = 4;
 
         public KMALLSplitter()
         {
@@ -384,9 +384,9 @@ namespace KMALLWCDSPLITGUI
                     EMdgmMpartition_def part = ParseHelper.ParseFromSource<EMdgmMpartition_def>(packet, ref bodyPosition);
                     if (part.numOfDgms > 1 && part.dgmNum != 1)
                     {
-                        // Keeps the body after the partition info minus the last lengthening
-                        // bytes. Part n goes to slot n-2, so part 2 fills slot 0.
-                        byte[] content = new byte[dgmSize - bodyPosition - lengthening];
+                        // Keeps the body after the partition info minus the last
+                        // trailingBytes. Part n goes to slot n-2, so part 2 fills slot 0.
+                        byte[] content = new byte[dgmSize - bodyPosition - trailingBytes];
                         Array.Copy(packet, bodyPosition, content, 0, content.Length);
                         data[part.dgmNum - 2] = content;
                         childCount++;
