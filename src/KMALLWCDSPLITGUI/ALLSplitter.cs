@@ -141,10 +141,9 @@ namespace KMALLWCDSPLITGUI
         private IEnumerable<byte[]> GetChildPartitions(byte[] kmalldata, int startPosition, uint headerTime, string dgmType, int numberOfChildren)
         {
             int childCount = 0;
-            bool flag = false;
             byte[][] data = new byte[numberOfChildren][];
             int position = startPosition;
-            while (position < kmalldata.Length && !flag)
+            while (position < kmalldata.Length)
             {
                 int dgmSize = BitConverter.ToInt32(kmalldata, position);
                 byte[] packet = new byte[dgmSize];
@@ -163,7 +162,6 @@ namespace KMALLWCDSPLITGUI
                         childCount++;
                         if (childCount == numberOfChildren)
                         {
-                            flag = true;
                             return data;
                         }
                     }

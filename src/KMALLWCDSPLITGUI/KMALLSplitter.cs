@@ -366,10 +366,9 @@ namespace KMALLWCDSPLITGUI
         private IEnumerable<byte[]> GetChildPartitions(byte[] kmalldata, int startPosition, uint headerTime, string dgmType, int numberOfChildren)
         {
             int childCount = 0;
-            bool flag = false;
             byte[][] data = new byte[numberOfChildren][];
             int position = startPosition;
-            while (position < kmalldata.Length && !flag)
+            while (position < kmalldata.Length)
             {
                 // Each size includes its own prefix, so adding it to position lands on the next
                 // datagram.
@@ -392,7 +391,6 @@ namespace KMALLWCDSPLITGUI
                         childCount++;
                         if (childCount == numberOfChildren)
                         {
-                            flag = true;
                             return data;
                         }
                     }

@@ -66,11 +66,10 @@ namespace KMALLWCDSPLIT.Parser
             // The cursor moves by bufferSize, not by the struct size, so a larger value skips
             // trailing bytes. PtrToStructure still reads Marshal.SizeOf(T) bytes from the copy, so
             // bufferSize must be at least that large.
-            int structSize = bufferSize;
-            byte[] structByteData = new byte[structSize];
-            Array.Copy(inputData, startPosition, structByteData, 0, structSize);
+            byte[] structByteData = new byte[bufferSize];
+            Array.Copy(inputData, startPosition, structByteData, 0, bufferSize);
             T temp = ParseObject<T>(structByteData);
-            startPosition += structSize;
+            startPosition += bufferSize;
             return temp;
         }
         /// <summary>
