@@ -94,20 +94,17 @@ namespace KMALLWCDSPLITGUI
                     long newNanoSec = _head.time_nanosec + (instructions.TimeToMove % 1000) * 1000000;
                     if (newNanoSec < 0) { newNanoSec += 1000000000; newSec--; }
                     else if (newNanoSec > 999999999) { newNanoSec -= 1000000000; newSec++; }
-                    if (instructions.TimeToMove != 0)
-                    {
-                        int pos = 12;
-                        int nanoPos = 16;
-                        byte[] newsec = BitConverter.GetBytes(newSec);
-                        byte[] nanosec = BitConverter.GetBytes(newNanoSec);
-                        // Only the first 4 bytes of each long are written, at offsets 12 and 16;
-                        // on a little-endian machine these are the low bytes. The header is then
-                        // parsed again and printed to show the result.
-                        Array.Copy(newsec, 0, kmallData, pos, 4);
-                        Array.Copy(nanosec, 0, kmallData, nanoPos, 4);
-                        KMALLWCDSPLIT.DatagramFormat.EMdgmHeader_def head = ParseHelper.ParseObject<KMALLWCDSPLIT.DatagramFormat.EMdgmHeader_def>(kmallData);
-                        Console.WriteLine(head);
-                    }
+                    int pos = 12;
+                    int nanoPos = 16;
+                    byte[] newsec = BitConverter.GetBytes(newSec);
+                    byte[] nanosec = BitConverter.GetBytes(newNanoSec);
+                    // Only the first 4 bytes of each long are written, at offsets 12 and 16;
+                    // on a little-endian machine these are the low bytes. The header is then
+                    // parsed again and printed to show the result.
+                    Array.Copy(newsec, 0, kmallData, pos, 4);
+                    Array.Copy(nanosec, 0, kmallData, nanoPos, 4);
+                    KMALLWCDSPLIT.DatagramFormat.EMdgmHeader_def head = ParseHelper.ParseObject<KMALLWCDSPLIT.DatagramFormat.EMdgmHeader_def>(kmallData);
+                    Console.WriteLine(head);
                 }
                 output.Write(kmallData, 0, kmallData.Length);
 
