@@ -63,9 +63,9 @@ namespace KMALLWCDSPLITGUI
             // Counts the #M datagrams written to each key; a count still at zero after the loop
             // marks that key's file for deletion.
             Dictionary<int, int> depthmodestreamCount = new Dictionary<int, int>();
-            foreach (int frequency in depthmodestreams.Keys)
+            foreach (int mode in depthmodestreams.Keys)
             {
-                depthmodestreamCount.Add(frequency, 0);
+                depthmodestreamCount.Add(mode, 0);
             }
 
             log.Debug("Depthmode split");
@@ -145,8 +145,8 @@ namespace KMALLWCDSPLITGUI
 
             // Both queries are evaluated lazily, when the deletion loop enumerates them, by which
             // point every count is final.
-            var unfoundfrequencies = from a in depthmodestreamCount where a.Value == 0 select a.Key;
-            var removablestreams = from f in depthmodestreams where unfoundfrequencies.Contains(f.Key) select f;
+            var unfoundmodes = from a in depthmodestreamCount where a.Value == 0 select a.Key;
+            var removablestreams = from f in depthmodestreams where unfoundmodes.Contains(f.Key) select f;
 
             // Every keyed stream, including those about to be deleted, is closed first, so no file
             // is still held open at deletion.
