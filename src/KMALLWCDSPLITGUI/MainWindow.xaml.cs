@@ -111,6 +111,7 @@ namespace KMALLWCDSPLITGUI
                     // This try catches failures the inner ones do not cover, such as a stream that
                     // cannot be opened or an error from ModifyTime. It lets the loop go on to the
                     // next file.
+                    Dictionary<int, Stream> keyedStreams = new Dictionary<int, Stream>();
                     try
                     {
                         if (instructions.DepthmodeSplit)
@@ -119,86 +120,68 @@ namespace KMALLWCDSPLITGUI
                             // label. For input a.kmall in folder S, key 101 writes
                             // S/Shallow/a_ShallowDepthMode.kmall. All eight files are created up
                             // front, whether or not that mode occurs in the recording.
-                            Dictionary<int, Stream> depthStreams = new Dictionary<int, Stream>();
-                            try
-                            {
-                                depthStreams.Add(100, new FileStream(getFileName(f, "Very Shallow", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
-                                depthStreams.Add(101, new FileStream(getFileName(f, "Shallow", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
-                                depthStreams.Add(102, new FileStream(getFileName(f, "Medium", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
-                                depthStreams.Add(103, new FileStream(getFileName(f, "Deep", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
-                                depthStreams.Add(104, new FileStream(getFileName(f, "Deeper", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
-                                depthStreams.Add(105, new FileStream(getFileName(f, "Very deep", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
-                                depthStreams.Add(106, new FileStream(getFileName(f, "Extra deep", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
-                                depthStreams.Add(107, new FileStream(getFileName(f, "Extreme deep", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                            Dictionary<int, Stream> depthStreams = keyedStreams;
+                            depthStreams.Add(100, new FileStream(getFileName(f, "Very Shallow", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                            depthStreams.Add(101, new FileStream(getFileName(f, "Shallow", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                            depthStreams.Add(102, new FileStream(getFileName(f, "Medium", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                            depthStreams.Add(103, new FileStream(getFileName(f, "Deep", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                            depthStreams.Add(104, new FileStream(getFileName(f, "Deeper", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                            depthStreams.Add(105, new FileStream(getFileName(f, "Very deep", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                            depthStreams.Add(106, new FileStream(getFileName(f, "Extra deep", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
+                            depthStreams.Add(107, new FileStream(getFileName(f, "Extreme deep", "DepthMode"), FileMode.Create, FileAccess.ReadWrite));
 
-                                using (FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read))
+                            using (FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read))
+                            {
+                                // The split stream gets the path S/split/a_split.kmall. No master
+                                // file is written in this mode.
+                                using (FileStream outStream = new FileStream(getFileName(f, true), FileMode.Create, FileAccess.ReadWrite))
                                 {
-                                    // The split stream gets the path S/split/a_split.kmall. No master
-                                    // file is written in this mode.
-                                    using (FileStream outStream = new FileStream(getFileName(f, true), FileMode.Create, FileAccess.ReadWrite))
+                                    try
                                     {
-                                        try
-                                        {
-                                            // Splitter failures are logged and shown in Feedback here,
-                                            // inside the using blocks, so the input and split output
-                                            // still get closed.
-                                            splitter.DepthmodeSplit(stream, depthStreams, outStream, instructions);
-                                        }
-                                        catch (Exception ex)
-                                        {
-                                            log.Error(ex.Message, ex);
-                                            Feedback.Content = "Split failed, check log";
-                                        }
-
+                                        // Splitter failures are logged and shown in Feedback here,
+                                        // inside the using blocks, so the input and split output
+                                        // still get closed.
+                                        splitter.DepthmodeSplit(stream, depthStreams, outStream, instructions);
                                     }
+                                    catch (Exception ex)
+                                    {
+                                        log.Error(ex.Message, ex);
+                                        Feedback.Content = "Split failed, check log";
+                                    }
+
                                 }
-                            }
-                            finally
-                            {
-                                // DepthmodeSplit closes the keyed streams when it ends; this also
-                                // closes them when it or an open fails first.
-                                foreach (Stream s in depthStreams.Values) s.Dispose();
                             }
                         }
                         else if (instructions.MultiFrequencySplit)
                         {
-                            Dictionary<int, Stream> multiFrequencyStreams = new Dictionary<int, Stream>();
-                            try
+                            Dictionary<int, Stream> multiFrequencyStreams = keyedStreams;
+                            // Keys run 200, 210 and on up to 400, which makes 21 entries; 600 and
+                            // 700 follow, for 23 outputs in all. Key 250 writes
+                            // S/250/a_250khz.kmall.
+                            for (int f_idx = 200; f_idx <= 400; f_idx += 10)
                             {
-                                // Keys run 200, 210 and on up to 400, which makes 21 entries; 600 and
-                                // 700 follow, for 23 outputs in all. Key 250 writes
-                                // S/250/a_250khz.kmall.
-                                for (int f_idx = 200; f_idx <= 400; f_idx += 10)
-                                {
-                                    multiFrequencyStreams.Add(f_idx, new FileStream(getFileName(f, f_idx.ToString(), "khz"), FileMode.Create, FileAccess.ReadWrite))
-;                                }
-                                multiFrequencyStreams.Add(600, new FileStream(getFileName(f, "600", "khz"), FileMode.Create, FileAccess.ReadWrite))
-;                                multiFrequencyStreams.Add(700, new FileStream(getFileName(f, "700", "khz"), FileMode.Create, FileAccess.ReadWrite))
+                                multiFrequencyStreams.Add(f_idx, new FileStream(getFileName(f, f_idx.ToString(), "khz"), FileMode.Create, FileAccess.ReadWrite))
+;                            }
+                            multiFrequencyStreams.Add(600, new FileStream(getFileName(f, "600", "khz"), FileMode.Create, FileAccess.ReadWrite))
+;                            multiFrequencyStreams.Add(700, new FileStream(getFileName(f, "700", "khz"), FileMode.Create, FileAccess.ReadWrite))
 ;
-                                using (FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read))
+                            using (FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read))
+                            {
+                                using (FileStream outStream = new FileStream(getFileName(f, true), FileMode.Create, FileAccess.ReadWrite))
                                 {
-                                    using (FileStream outStream = new FileStream(getFileName(f, true), FileMode.Create, FileAccess.ReadWrite))
+                                    try
                                     {
-                                        try
-                                        {
-                                            // Same contract as the depth mode branch: the outputs
-                                            // keyed by value, plus one split stream.
-                                            splitter.MultiFrequencySplit(stream, multiFrequencyStreams, outStream, instructions);
-                                        }
-                                        catch (Exception ex)
-                                        {
-                                            log.Error(ex.Message, ex);
-                                            Feedback.Content = "Split failed, check log";
+                                        // Same contract as the depth mode branch: the outputs
+                                        // keyed by value, plus one split stream.
+                                        splitter.MultiFrequencySplit(stream, multiFrequencyStreams, outStream, instructions);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        log.Error(ex.Message, ex);
+                                        Feedback.Content = "Split failed, check log";
 
-                                        }
                                     }
                                 }
-                            }
-                            finally
-                            {
-                                // MultiFrequencySplit closes the keyed streams when it ends; this
-                                // also closes them when it or an open fails first.
-                                foreach (Stream s in multiFrequencyStreams.Values) s.Dispose();
                             }
                         }
                         else if (instructions.Timechange)
@@ -245,6 +228,12 @@ namespace KMALLWCDSPLITGUI
                         Feedback.Content = "Split failed, check log";
                         log.Error(ex.Message, ex);
                         Console.Error.WriteLine(ex.Message, ex);
+                    }
+                    finally
+                    {
+                        // The depth mode and multi frequency splits close their keyed streams when
+                        // they end; this also closes them when the split or an open fails first.
+                        foreach (Stream s in keyedStreams.Values) s.Dispose();
                     }
                 }
                 else if (Path.GetExtension(f).Equals(".all"))
